@@ -1,0 +1,120 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Runs the launcher's window on a UI thread of its own, as Main does, and drives it.</summary>
+internal static class Desktop
+{
+    /// <summary>
+    /// The one stand-in the tests bring: an xdg-open, which Mono runs for UseShellExecute in place
+    /// of the default browser and the shell, and which writes each address it gets to Opened.
+    /// </summary>
+    internal static readonly string Shell = Folder();
+    internal static readonly string Opened = Path.Combine(Shell, "opened.txt");
+
+    static Desktop()
+    {
+        string open = Path.Combine(Shell, "xdg-open");
+        File.WriteAllText(open, "#!/bin/sh\necho \"$1\" >> '" + Opened + "'\n");
+        Process.Start("chmod", "+x '" + open + "'").WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", Shell + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    internal static string Folder()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "radar-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    internal static string Report(string profile, string json)
+    {
+        string id = Guid.NewGuid().ToString();
+        Directory.CreateDirectory(Path.Combine(profile, "informes"));
+        File.WriteAllText(Path.Combine(profile, "informes", id + ".json"), json);
+        return id;
+    }
+
+    internal static bool WasOpened(string address)
+    {
+        return File.Exists(Opened) && File.ReadAllLines(Opened).Contains(address);
+    }
+
+    internal static void Run(string profile, Func<RadarWindow, Task> script)
+    {
+        Exception failure = null;
+        Thread ui = new Thread(() =>
+        {
+            using (RadarWindow window = new RadarWindow(profile))
+            {
+                window.Shown += async delegate
+                {
+                    try { await script(window); }
+                    catch (Exception error) { failure = error; }
+                    if (!window.IsDisposed) { window.Close(); }
+                };
+                Application.Run(window);
+            }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        if (!ui.Join(TimeSpan.FromSeconds(90))) { throw new TimeoutException("The window did not close."); }
+        if (failure != null) { ExceptionDispatchInfo.Capture(failure).Throw(); }
+    }
+
+    internal static async Task Until(Func<bool> condition)
+    {
+        Stopwatch wait = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (wait.Elapsed > TimeSpan.FromSeconds(20)) { throw new TimeoutException("Condition not met."); }
+            await Task.Delay(50);
+        }
+    }
+
+    internal static WebView2 Web(RadarWindow window)
+    {
+        return window.Controls.OfType<WebView2>().Single();
+    }
+
+    internal static ToolStripItemCollection Bar(RadarWindow window)
+    {
+        return window.Controls.OfType<StatusStrip>().Single().Items;
+    }
+
+    /// <summary>Waits until the service's first page is shown and returns the page's links.</summary>
+    internal static async Task<Uri> Loaded(RadarWindow window)
+    {
+        WebView2 web = Web(window);
+        await Until(() => web.Visible && web.Controls.OfType<LinkLabel>().Any());
+        return web.Source;
+    }
+
+    /// <summary>Clicks a link of the shown page, as a user does.</summary>
+    internal static void Click(RadarWindow window, string text)
+    {
+        LinkLabel link = Web(window).Controls.OfType<LinkLabel>().First(label => label.Text == text);
+        typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+    }
+
+    /// <summary>Waits for a message box, closes it and returns all that it says.</summary>
+    internal static async Task<string> MessageBoxText()
+    {
+        Form box = null;
+        await Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name.Contains("MessageBox"))) != null);
+        string text = string.Join("\n", box.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+            .Where(field => field.FieldType == typeof(string)).Select(field => field.GetValue(box)));
+        box.Close();
+        return text;
+    }
+}
