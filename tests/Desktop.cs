@@ -15,8 +15,9 @@ using Microsoft.Web.WebView2.WinForms;
 internal static class Desktop
 {
     /// <summary>
-    /// The one stand-in the tests bring: an xdg-open, which Mono runs for UseShellExecute in place
-    /// of the default browser and the shell, and which writes each address it gets to Opened.
+    /// The one stand-in the tests bring: an xdg-open for the default browser and the shell, which
+    /// writes each address it gets to Opened. Mono 6.8 here does not run it for UseShellExecute,
+    /// so nothing is recorded yet and WasOpened only shows what was not opened.
     /// </summary>
     internal static readonly string Shell = Folder();
     internal static readonly string Opened = Path.Combine(Shell, "opened.txt");
@@ -91,7 +92,7 @@ internal static class Desktop
         return window.Controls.OfType<StatusStrip>().Single().Items;
     }
 
-    /// <summary>Waits until the service's first page is shown and returns the page's links.</summary>
+    /// <summary>Waits until the service's first page is shown and returns its address.</summary>
     internal static async Task<Uri> Loaded(RadarWindow window)
     {
         WebView2 web = Web(window);
