@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -50,27 +51,48 @@ internal static class Desktop
         return File.Exists(Opened) && File.ReadAllLines(Opened).Contains(address);
     }
 
+    /// <summary>
+    /// One UI thread for all windows: Mono's WinForms does not show a window on a new thread once
+    /// an earlier UI thread has ended.
+    /// </summary>
+    private static readonly BlockingCollection<Action> Windows = new BlockingCollection<Action>();
+
     internal static void Run(string profile, Func<RadarWindow, Task> script)
     {
-        Exception failure = null;
-        Thread ui = new Thread(() =>
+        if (Interlocked.Exchange(ref started, 1) == 0)
         {
-            using (RadarWindow window = new RadarWindow(profile))
+            Thread ui = new Thread(() => { foreach (Action window in Windows.GetConsumingEnumerable()) { window(); } }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+        Exception failure = null;
+        using (ManualResetEventSlim closed = new ManualResetEventSlim())
+        {
+            Windows.Add(() =>
             {
-                window.Shown += async delegate
+                using (RadarWindow window = new RadarWindow(profile))
                 {
-                    try { await script(window); }
-                    catch (Exception error) { failure = error; }
-                    if (!window.IsDisposed) { window.Close(); }
-                };
-                Application.Run(window);
-            }
-        });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        if (!ui.Join(TimeSpan.FromSeconds(90))) { throw new TimeoutException("The window did not close."); }
+                    window.Shown += async delegate
+                    {
+                        try { await script(window); }
+                        catch (Exception error) { failure = error; }
+                        // Closed once no message box is open: Mono's WinForms never ends Application.Run
+                        // for a window closed inside a message box's own loop.
+                        System.Windows.Forms.Timer close = new System.Windows.Forms.Timer { Interval = 50 };
+                        close.Tick += delegate { if (Application.OpenForms.Count == 1) { window.Close(); } };
+                        window.FormClosed += delegate { close.Dispose(); };
+                        close.Start();
+                    };
+                    Application.Run(window);
+                }
+                closed.Set();
+            });
+            if (!closed.Wait(TimeSpan.FromSeconds(90))) { throw new TimeoutException("The window did not close."); }
+        }
         if (failure != null) { ExceptionDispatchInfo.Capture(failure).Throw(); }
     }
+
+    private static int started;
 
     internal static async Task Until(Func<bool> condition)
     {
@@ -115,7 +137,7 @@ internal static class Desktop
         await Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name.Contains("MessageBox"))) != null);
         string text = string.Join("\n", box.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
             .Where(field => field.FieldType == typeof(string)).Select(field => field.GetValue(box)));
-        box.Close();
+        box.Controls.OfType<Button>().First().PerformClick();
         return text;
     }
 }
