@@ -15,22 +15,6 @@ using Microsoft.Web.WebView2.WinForms;
 /// <summary>Runs the launcher's window on a UI thread of its own, as Main does, and drives it.</summary>
 internal static class Desktop
 {
-    /// <summary>
-    /// The one stand-in the tests bring: an xdg-open for the default browser and the shell, which
-    /// writes each address it gets to Opened. Mono 6.8 here does not run it for UseShellExecute,
-    /// so nothing is recorded yet and WasOpened only shows what was not opened.
-    /// </summary>
-    internal static readonly string Shell = Folder();
-    internal static readonly string Opened = Path.Combine(Shell, "opened.txt");
-
-    static Desktop()
-    {
-        string open = Path.Combine(Shell, "xdg-open");
-        File.WriteAllText(open, "#!/bin/sh\necho \"$1\" >> '" + Opened + "'\n");
-        Process.Start("chmod", "+x '" + open + "'").WaitForExit();
-        Environment.SetEnvironmentVariable("PATH", Shell + ":" + Environment.GetEnvironmentVariable("PATH"));
-    }
-
     internal static string Folder()
     {
         string folder = Path.Combine(Path.GetTempPath(), "radar-" + Guid.NewGuid().ToString("N"));
@@ -44,11 +28,6 @@ internal static class Desktop
         Directory.CreateDirectory(Path.Combine(profile, "informes"));
         File.WriteAllText(Path.Combine(profile, "informes", id + ".json"), json);
         return id;
-    }
-
-    internal static bool WasOpened(string address)
-    {
-        return File.Exists(Opened) && File.ReadAllLines(Opened).Contains(address);
     }
 
     /// <summary>
