@@ -12,7 +12,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Runs the launcher's window on a UI thread of its own, as Main does, and drives it.</summary>
+/// <summary>Runs the launcher's window with Application.Run on a UI thread, as Main does, and drives it.</summary>
 internal static class Desktop
 {
     internal static string Folder()
