@@ -36,14 +36,15 @@ internal static class Desktop
     /// </summary>
     private static readonly BlockingCollection<Action> Windows = new BlockingCollection<Action>();
 
+    static Desktop()
+    {
+        Thread ui = new Thread(() => { foreach (Action window in Windows.GetConsumingEnumerable()) { window(); } }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+    }
+
     internal static void Run(string profile, Func<RadarWindow, Task> script)
     {
-        if (Interlocked.Exchange(ref started, 1) == 0)
-        {
-            Thread ui = new Thread(() => { foreach (Action window in Windows.GetConsumingEnumerable()) { window(); } }) { IsBackground = true };
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-        }
         Exception failure = null;
         using (ManualResetEventSlim closed = new ManualResetEventSlim())
         {
@@ -70,8 +71,6 @@ internal static class Desktop
         }
         if (failure != null) { ExceptionDispatchInfo.Capture(failure).Throw(); }
     }
-
-    private static int started;
 
     internal static async Task Until(Func<bool> condition)
     {

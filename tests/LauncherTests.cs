@@ -89,7 +89,7 @@ public class LauncherTests
             CoreWebView2 core = Desktop.Web(window).CoreWebView2;
             bool? downloadCancelled = null;
             core.DownloadStarting += (sender, download) => downloadCancelled = download.Cancel;
-            // Not user-initiated: cancelled and not opened outside.
+            // Not user-initiated: cancelled.
             Desktop.Web(window).Source = new Uri("https://solana.com/?sin-usuario");
             Desktop.Click(window, "Solana");
             Desktop.Click(window, "Explorador de Solana");
