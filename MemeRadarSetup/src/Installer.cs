@@ -15,10 +15,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
-// Supplementen: Drawing (kleuren/afbeeldingen), Forms (UI), Reflection (ingebedded zip).
+// Drawing for colours and images, Forms for the UI, Reflection for the embedded zip.
 
 /// <summary>
-/// Runs per-user (HKCU, no admin) installer for MEME RADAR 1.2.0 for Windows.
+/// The per-user (HKCU, no admin) installer for MEME RADAR 1.2.0 for Windows.
 ///
 /// Updates overwrite the existing installation in place and never duplicate: install files
 /// are recognized by their marker file, staged in a sibling directory and only
@@ -120,7 +120,7 @@ internal sealed class Installer {
         if (isolated) return;
         string shortcut = Shortcut();
         Directory.CreateDirectory(Path.GetDirectoryName(shortcut));
-        // Extern WScript.Shell-objekt und IWshShortcut late-bound — compile zonder COM-assembly.
+        // The WScript.Shell object and its IWshShortcut are bound late, so no COM assembly is needed to compile.
         dynamic wsh = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
         // Saving the shortcut to an existing path replaces it, so reinstalls keep a single Start
         // menu entry.
