@@ -196,18 +196,18 @@ internal sealed class Installer {
     }
 
     private void Show() {
-        Color palette = Color.FromArgb(16, 16, 40);
+        Color background = Color.FromArgb(16, 16, 40);
         using (Form window = new Form {
             Text = "Instalar " + Name, ClientSize = new Size(480, 252),
             StartPosition = FormStartPosition.CenterScreen, MaximizeBox = false, MinimizeBox = false,
-            FormBorderStyle = FormBorderStyle.FixedDialog, BackColor = palette,
+            FormBorderStyle = FormBorderStyle.FixedDialog, BackColor = background,
             Font = new Font("Segoe UI", 10), Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)
         })
         using (Bitmap logo = window.Icon.ToBitmap()) {
             Label heading = new Label { Text = Name, ForeColor = Color.White, Font = new Font("Segoe UI", 22f, FontStyle.Bold), Location = new Point(79, 23), Size = new Size(375, 47) };
             PictureBox image = new PictureBox { Image = logo, SizeMode = PictureBoxSizeMode.Zoom, Location = new Point(24, 28), Size = new Size(46, 46) };
             Label status = new Label { Text = "Análisis local de tokens de Solana para Windows." + Environment.NewLine + target, ForeColor = Color.FromArgb(210, 205, 230), Location = new Point(26, 94), Size = new Size(428, 89), AutoEllipsis = true };
-            Button proceed = new Button { Text = "Instalar", Location = new Point(320, 192), Size = new Size(134, 36), BackColor = Color.FromArgb(113, 237, 250), ForeColor = palette, FlatStyle = FlatStyle.Flat };
+            Button proceed = new Button { Text = "Instalar", Location = new Point(320, 192), Size = new Size(134, 36), BackColor = Color.FromArgb(113, 237, 250), ForeColor = background, FlatStyle = FlatStyle.Flat };
             // While Apply runs, busy cancels closing the window so the swap is not interrupted.
             bool busy = false;
             window.FormClosing += delegate(object sender, FormClosingEventArgs e) { e.Cancel = busy; };
@@ -229,7 +229,7 @@ internal sealed class Installer {
                 status.Text = "MEME RADAR está instalado. Puedes abrirlo desde el menú Inicio.";
                 // Replaces the install button with one at the same place that launches the
                 // installed executable and closes the dialog.
-                Button open = new Button { Text = "Abrir " + Name, Location = proceed.Location, Size = proceed.Size, BackColor = proceed.BackColor, ForeColor = palette, FlatStyle = FlatStyle.Flat };
+                Button open = new Button { Text = "Abrir " + Name, Location = proceed.Location, Size = proceed.Size, BackColor = proceed.BackColor, ForeColor = background, FlatStyle = FlatStyle.Flat };
                 open.Click += delegate {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(target, "Meme Radar.exe")) { UseShellExecute = true });
                     window.Close();
