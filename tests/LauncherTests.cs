@@ -146,7 +146,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void OpenExportsCreatesTheFolderAndOpensIt()
+    public void OpenExportsCreatesTheFolder()
     {
         string profile = Desktop.Folder(), exports = Path.Combine(profile, "Exportaciones");
         Desktop.Run(profile, window =>
